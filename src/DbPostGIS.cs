@@ -673,7 +673,7 @@ namespace PostgisArchiveManager
                     // SCHEMA is tried once more, then the role is granted to the DBA again, and
                     // the _runningOnAWS flag is set. If that retry fails the whole setup returns
                     // false.
-                    if (ex2.Message.StartsWith("ERROR: 42501:"))
+                    if (ex2.Message.StartsWith("42501:"))
                     {
                         try
                         {
@@ -767,9 +767,9 @@ namespace PostgisArchiveManager
                     }
 
                     // When SUPERUSER is refused, the role is created with CREATEROLE instead and
-                    // given the rds_superuser role. If that grant fails, a role just created is
-                    // dropped again so a later run starts clean.
-                    if (ex6.Message.StartsWith("ERROR: 42501:"))
+                    // given the rds_superuser role, and setup goes on. If that grant fails, a role
+                    // just created is dropped again so a later run starts clean.
+                    if (ex6.Message.StartsWith("42501:"))
                     {
                         // SUPERUSER failed - a common reason for this is configuration on AWS
                         bool rolecreated = false;
@@ -831,9 +831,8 @@ namespace PostgisArchiveManager
                             }                          
                         }
                     }
-                    // After the fallback succeeds, ex6 is still the original 42501 error. This
-                    // check then returns false unless that message also contains "already exists".
-                    if (!ex6.Message.Contains("already exists"))
+                    // Without the fallback, only a role left by an earlier run lets setup go on.
+                    else if (!ex6.Message.Contains("already exists"))
                     {
                         if (_logfile != null)
                         {
@@ -1087,13 +1086,12 @@ namespace PostgisArchiveManager
         // returns a data table of user owned spatial tables in the selected database... also returns the archived status of each table
         public DataTable GetDataOwnersTables()
         {
-            // The query reads the metadata table, so it runs as the archive manager. In LIKE, "_"
-            // matches any single character, so 'arch_%' excludes every table name starting with
-            // "arch" plus at least one more character. Only tables owned by the connected user are
-            // listed.
+            // The query reads the metadata table, so it runs as the archive manager. The "_" in
+            // 'arch\_%' is escaped, so only names starting with "arch_" are excluded. Only tables
+            // owned by the connected user are listed.
             string sql = string.Format("SELECT gc.f_table_schema, gc.f_table_name , EXISTS ( SELECT 1 FROM archive_metadata.archive_metadata WHERE base_schema=gc.f_table_schema AND base_table_name=gc.f_table_name) AS archived " +
                                         "FROM public.geometry_columns gc JOIN pg_catalog.pg_tables t ON  gc.f_table_name = t.tablename AND gc.f_table_schema = t.schemaname " + 
-                                        "WHERE gc.f_table_name NOT LIKE 'arch_%' AND gc.f_table_schema <> '{0}' AND gc.f_table_schema <> '{1}' AND t.tableowner = '{2}' ORDER BY gc.f_table_schema, gc.f_table_name",
+                                        "WHERE gc.f_table_name NOT LIKE 'arch\\_%' AND gc.f_table_schema <> '{0}' AND gc.f_table_schema <> '{1}' AND t.tableowner = '{2}' ORDER BY gc.f_table_schema, gc.f_table_name",
                                        _archive_schema, _metadata_schema, SqlLiteral(_user));
 
 
@@ -1286,7 +1284,7 @@ namespace PostgisArchiveManager
             }
 
             // add an srid constraint on the geometry of the new archive table
-            _archMan.ExecuteNonQuery(string.Format("alter table {0}.{1} ADD CONSTRAINT enforce_srid_geometry CHECK (st_srid(geometry) = {2})", _archive_schema, archTableName, srid.ToString()), true);
+            _archMan.ExecuteNonQuery(string.Format("alter table {0}.{1} ADD CONSTRAINT enforce_srid_geometry CHECK (st_srid({3}) = {2})", _archive_schema, archTableName, srid.ToString(), SqlIdentifier(geomCol)), true);
             if (_archMan.ExceptionMessage != null && rv == null)
             {
                 rv = _archMan.ExceptionMessage;

@@ -31,12 +31,21 @@ namespace PostgisArchiveManager.Tests
             DataTable tables = dataOwner.GetDataOwnersTables();
 
             Assert.Equal(new[] { "Schema", "Table", "Archived" }, new[] { tables.Columns[0].ColumnName, tables.Columns[1].ColumnName, tables.Columns[2].ColumnName });
-            DataRow roads = Assert.Single(tables.Rows.Cast<DataRow>());
-            Assert.Equal(new object[] { "public", "roads", false }, roads.ItemArray);
+            Assert.Contains(tables.Rows.Cast<DataRow>(), row => row.ItemArray.SequenceEqual(new object[] { "public", "roads", false }));
+            Assert.DoesNotContain(tables.Rows.Cast<DataRow>(), row => row["Table"].Equals("parcels"));
 
             dataOwner.ArchiveItems.Add(new DbPostGIS.ArchiveInstruction("public", "roads", true));
             Assert.Null(dataOwner.ProcessSingleArchivingInstruction(0));
-            Assert.Equal(true, dataOwner.GetDataOwnersTables().Rows[0]["Archived"]);
+            Assert.Contains(dataOwner.GetDataOwnersTables().Rows.Cast<DataRow>(), row => row["Table"].Equals("roads") && row["Archived"].Equals(true));
+        }
+
+        [Fact]
+        public void ListsATableWhoseNameStartsWithArch()
+        {
+            _db.CreateOwnerTable("archaeology_sites", "geometry");
+            DbPostGIS dataOwner = _db.Login(_db.Owner, PostGisDatabase.OwnerPassword);
+
+            Assert.Contains(dataOwner.GetDataOwnersTables().Rows.Cast<DataRow>(), row => row["Table"].Equals("archaeology_sites"));
         }
     }
 
@@ -96,6 +105,16 @@ namespace PostgisArchiveManager.Tests
 
             Assert.Equal("D:first", ArchiveReasons("tracks"));
             Assert.Contains(dataOwner.GetDataOwnersTables().Rows.Cast<DataRow>(), row => row["Table"].Equals("tracks") && row["Archived"].Equals(false));
+        }
+
+        [Fact]
+        public void EnablingATableWithAnotherGeometryColumnNameAddsTheSridConstraint()
+        {
+            _db.CreateOwnerTable("plots", "geom");
+            DbPostGIS dataOwner = _db.Login(_db.Owner, PostGisDatabase.OwnerPassword);
+
+            Assert.Null(Process(dataOwner, "plots", true));
+            Assert.Equal(1L, _db.Scalar("SELECT count(*) FROM pg_constraint WHERE conrelid = $1::regclass AND conname = $2", "spatial_archive.arch_plots", "enforce_srid_geometry"));
         }
 
         [Fact]

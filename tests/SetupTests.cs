@@ -68,5 +68,15 @@ namespace PostgisArchiveManager.Tests
 
             SetUpArchiving("setup_plain_admin", "plain-password", false);
         }
+
+        [Fact]
+        public void SetUpByAdminWithoutCreateOnTheDatabaseFailsThroughThePermissionBranch()
+        {
+            PostGisDatabase.Execute("postgres", PostGisDatabase.Admin, PostGisDatabase.AdminPassword, "CREATE ROLE setup_createrole_admin LOGIN CREATEROLE PASSWORD 'createrole-password'");
+            _db.Scalar(string.Format("REVOKE CREATE ON DATABASE {0} FROM PUBLIC", _db.Name));
+
+            string log = SetUpArchiving("setup_createrole_admin", "createrole-password", false);
+            Assert.Contains("Does setup_createrole_admin have CREATE permission on the database?", log);
+        }
     }
 }

@@ -5,7 +5,7 @@ namespace PostgisArchiveManager.Tests
     [Collection("PostGIS")]
     public class LoginTests : IClassFixture<PostGisDatabase<LoginTests>>
     {
-        private readonly PostGisDatabase<LoginTests> _db;
+        private readonly PostGisDatabase _db;
 
         public LoginTests(PostGisDatabase<LoginTests> db)
         {

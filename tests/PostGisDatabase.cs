@@ -60,11 +60,9 @@ namespace PostgisArchiveManager.Tests
             return db;
         }
 
-        public DbPostGIS SetUpArchiving()
+        public void SetUpArchiving()
         {
-            DbPostGIS dataOwner = Login(Owner, OwnerPassword);
-            Assert.True(Login(Admin, AdminPassword).SetUpArchiving(dataOwner.User));
-            return dataOwner;
+            Assert.True(Login(Admin, AdminPassword).SetUpArchiving(Owner));
         }
 
         public object Scalar(string sql, params object[] values)

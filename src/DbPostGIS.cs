@@ -256,23 +256,17 @@ namespace PostgisArchiveManager
             return value == null ? null : value.Replace("'", "''");
         }
 
-        // write a name as an SQL identifier, double-quoting it unless it is a plain one
+        // write a name as an SQL identifier, double-quoted
         private static string SqlIdentifier(string name)
         {
             if (string.IsNullOrEmpty(name))
             {
                 return name;
             }
-            // Plain means a first character that is a letter or "_", followed by letters, digits,
-            // "_" or "$". For example, roads stays roads, "my table" becomes "\"my table\"", and
-            // a"b becomes "\"a\"\"b\"". A plain name with capitals is left unquoted, so PostgreSQL
-            // folds it to lower case.
-            bool plain = char.IsLetter(name[0]) || name[0] == '_';
-            for (int i = 1; plain && i < name.Length; i++)
-            {
-                plain = char.IsLetterOrDigit(name[i]) || name[i] == '_' || name[i] == '$';
-            }
-            return plain ? name : "\"" + name.Replace("\"", "\"\"") + "\"";
+            // Always quoted, so capitals are kept and reserved words such as order are names. For
+            // example, roads becomes "\"roads\"", Roads becomes "\"Roads\"" and a"b becomes
+            // "\"a\"\"b\"".
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
         #region executing Sql
@@ -562,7 +556,7 @@ namespace PostgisArchiveManager
 
 
 
-            // Builds a comma-separated list of every user schema, such as public, roads, "My
+            // Builds a comma-separated list of every user schema, such as "public", "roads", "My
             // Data", followed by the archive schema. GRANT ALL ON SCHEMA then covers them all in
             // one statement.
             string schemaString = SchemaString() + ", " + _archive_schema;
@@ -1510,7 +1504,7 @@ namespace PostgisArchiveManager
             foreach (string s in archCols)
             {
 
-                if (s.ToLower() != "arch_id")
+                if (s.ToLower() != SqlIdentifier("arch_id"))
                 {
                     if (first)
                     {
@@ -1536,7 +1530,7 @@ namespace PostgisArchiveManager
             foreach (string s in baseCols)
             {
 
-                if (s.ToLower() != "arch_id")
+                if (s.ToLower() != SqlIdentifier("arch_id"))
                 {
                     if (first)
                     {
@@ -1569,7 +1563,7 @@ namespace PostgisArchiveManager
             foreach (string s in archCols)
             {
 
-                if (s.ToLower() != "arch_id")
+                if (s.ToLower() != SqlIdentifier("arch_id"))
                 {
                     if (first)
                     {
@@ -1590,7 +1584,7 @@ namespace PostgisArchiveManager
             foreach (string s in baseCols)
             {
 
-                if (s.ToLower() != "arch_id")
+                if (s.ToLower() != SqlIdentifier("arch_id"))
                 {
                     if (first)
                     {

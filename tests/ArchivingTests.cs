@@ -93,6 +93,18 @@ namespace PostgisArchiveManager.Tests
         }
 
         [Fact]
+        public void EnabledTableWithCapitalsAndAReservedWordColumnKeepsOldRows()
+        {
+            AsOwner("CREATE TABLE \"Footpaths\" (gid serial PRIMARY KEY, name text, \"order\" integer, geometry geometry(LineString, 27700))");
+            AsOwner("INSERT INTO \"Footpaths\" (name, \"order\") VALUES ('first', 1)");
+            DbPostGIS dataOwner = _db.Login(_db.Owner, PostGisDatabase.OwnerPassword);
+            Assert.Null(Process(dataOwner, "Footpaths", true));
+
+            AsOwner("UPDATE \"Footpaths\" SET \"order\" = 2");
+            Assert.Equal(1, _db.Scalar("SELECT \"order\" FROM spatial_archive.\"arch_Footpaths\" WHERE archive_reason = 'U'"));
+        }
+
+        [Fact]
         public void DisabledTableStopsArchivingAndKeepsItsHistory()
         {
             _db.CreateOwnerTable("tracks", "geometry");

@@ -531,9 +531,9 @@ namespace PostgisArchiveManager
             sql1 = string.Format("SELECT EXISTS ( SELECT 1 FROM information_schema.tables WHERE table_schema = '{0}' AND table_name = '{1}')", _metadata_schema, _metadata_table);
             // This runs on the caller's own connection rather than the archive manager's.
             // information_schema.tables lists only tables the current user has some privilege on,
-            // so this tests access, not just existence. It is outside the try, so a null from a
-            // failed query throws on the cast.
-            if (!((System.Boolean)(ExecuteScalar(sql1))))
+            // so this tests access, not just existence. A null from a failed query counts as no
+            // access.
+            if (!((System.Boolean)(ExecuteScalar(sql1) ?? false)))
             {
                 if (_logfile != null)
                 {
@@ -693,6 +693,7 @@ namespace PostgisArchiveManager
                                 _logfile.Write(ex3.Message);
                                 _logfile.Write(string.Format("Does {0} have CREATE permission on the database?", _user));
                             }
+                            _connection.Close();
                             return false;
                         }
                     }
@@ -821,6 +822,7 @@ namespace PostgisArchiveManager
                                         }
                                     }
                                 }
+                                _connection.Close();
                                 return false;
                             }                          
                         }
@@ -832,6 +834,7 @@ namespace PostgisArchiveManager
                         {
                             _logfile.Write(ex6.Message);
                         }                        
+                        _connection.Close();
                         return false;
                     }
 

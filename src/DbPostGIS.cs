@@ -205,13 +205,11 @@ namespace PostgisArchiveManager
                 // Without a port, Npgsql uses its default port.
                 if (string.IsNullOrWhiteSpace(_port))
                 {
-                    ConnectionString= string.Format("Server=\"{0}\";User Id=\"{1}\";Password=\"{2}\";Database=\"{3}\";",
-                                                    _host, _user, _pw, _dbName);
+                    ConnectionString= new NpgsqlConnectionStringBuilder { Host = _host, Username = _user, Password = _pw, Database = _dbName }.ConnectionString;
                 }
                 else
                 {
-                    ConnectionString = string.Format("Server=\"{0}\";Port={1};User Id=\"{2}\";Password=\"{3}\";Database=\"{4}\";",
-                                                    _host, _port, _user, _pw, _dbName);
+                    ConnectionString = new NpgsqlConnectionStringBuilder { Host = _host, Port = int.Parse(_port), Username = _user, Password = _pw, Database = _dbName }.ConnectionString;
                 }
 
                 _connection = new NpgsqlConnection(ConnectionString);

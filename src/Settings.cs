@@ -133,6 +133,7 @@ namespace PostgisArchiveManager
                 result = reader.GetString(0);
             }
 
+            reader.Close();
             sqlc.Dispose();
 
             return result;

@@ -35,8 +35,9 @@ namespace PostgisArchiveManager
                 }
             }
 
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                MessageBox.Show(ex.Message, (string)Application.Current.Properties["AppName"], MessageBoxButton.OK, MessageBoxImage.Stop);
             }
         }
 

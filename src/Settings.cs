@@ -92,8 +92,9 @@ namespace PostgisArchiveManager
                 {
                     sqlc.ExecuteNonQuery();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new Exception("Setting " + settingName + " not saved", ex);
                 }
                 finally
                 {

@@ -239,7 +239,7 @@ namespace PostgisArchiveManager
             return test;
         }
 
-        public DataAdapter DataApapter()
+        public DataAdapter DataAdapter()
         {
             DataAdapter adpt= new NpgsqlDataAdapter();
 
@@ -300,7 +300,7 @@ namespace PostgisArchiveManager
 
             if (cmdSQL != null)
             {
-                DbDataAdapter adapter = (DbDataAdapter)DataApapter();
+                DbDataAdapter adapter = (DbDataAdapter)DataAdapter();
 
                 adapter.SelectCommand = cmdSQL;
 
@@ -1114,15 +1114,15 @@ namespace PostgisArchiveManager
             _archMan = new DbPostGIS(_host, _port, _dbName, _archive_management_user, _archive_management_user_password);
             _archMan.Connection().Open();
            
-            foreach (ArchiveInstruction ii in _archiveItems)
+            foreach (ArchiveInstruction archiveInstruction in _archiveItems)
             {
-                if (ii.Archive)
+                if (archiveInstruction.Archive)
                 {
-                    AddArchiving(ii);
+                    AddArchiving(archiveInstruction);
                 }
                 else
                 {
-                    RemoveArchiving(ii.Schema, ii.TableName);
+                    RemoveArchiving(archiveInstruction.Schema, archiveInstruction.TableName);
                 }
             }
 

@@ -14,10 +14,10 @@ namespace PostgisArchiveManager
 
         public Settings(string folder)
         {
-            String propertyFile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\" + folder;
-            Directory.CreateDirectory(propertyFile);
+            String settingsFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\" + folder;
+            Directory.CreateDirectory(settingsFolder);
 
-            _dbName = propertyFile + @"\settings.db";
+            _dbName = settingsFolder + @"\settings.db";
 
             if (!System.IO.File.Exists(_dbName))
             {
